@@ -47,6 +47,7 @@ namespace myOwnWebServer
                         Console.WriteLine("Connected!");
                         MsgHandler(client);
                     }
+                    client.Close();
                 }
             }
             catch (Exception e)
@@ -110,7 +111,7 @@ namespace myOwnWebServer
                                 {
                                     contentType = "\r\nContent-Type: text/html";
                                     content = ReadTextFile(filePath);
-                                    size = (content).Length;
+                                    size = ReadBinFile(filePath).Length;
                                     content = "\r\n\r\n" + content;
                                 }
                                 catch (Exception)
@@ -125,7 +126,7 @@ namespace myOwnWebServer
                                 {
                                     contentType = "\r\nContent-Type: text/plain";
                                     content = ReadTextFile(filePath);
-                                    size = (content).Length;
+                                    size = ReadBinFile(filePath).Length;
                                     content = "\r\n\r\n" + content;
                                 }
                                 catch (Exception)
@@ -178,7 +179,7 @@ namespace myOwnWebServer
             }
             else
             {
-                protocol = protocols[2].Trim() + " " + wasParsed + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K");
+                protocol = protocols[2].Trim() + " " + wasParsed + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\n\r\n";
             }
             return protocol;
         }  
