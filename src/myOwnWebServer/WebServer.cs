@@ -111,7 +111,7 @@ namespace myOwnWebServer
                                 {
                                     contentType = "\r\nContent-Type: text/html";
                                     content = ReadTextFile(filePath);
-                                    size = ReadBinFile(filePath).Length;
+                                    size = (int)new FileInfo(filePath).Length;
                                     content = "\r\n\r\n" + content;
                                 }
                                 catch (Exception)
@@ -126,7 +126,7 @@ namespace myOwnWebServer
                                 {
                                     contentType = "\r\nContent-Type: text/plain";
                                     content = ReadTextFile(filePath);
-                                    size = ReadBinFile(filePath).Length;
+                                    size = (int)new FileInfo(filePath).Length;
                                     content = "\r\n\r\n" + content;
                                 }
                                 catch (Exception)
