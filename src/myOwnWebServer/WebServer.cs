@@ -100,9 +100,10 @@ namespace myOwnWebServer
                 if (IsInsideWebRoot(filePath) && File.Exists(filePath))
                 {
                     wasParsed = "200 OK";
+                    size = (int)new FileInfo(filePath).Length;
                     for (int i = 0; i < extensions.Count; i++)
                     {
-                        string ex = Array.Find<string>(extensions[i], element => element == protocols[1].Split('.')[1].ToLower());
+                        string ex = Array.Find<string>(extensions[i], element => element == Path.GetExtension(protocols[1]).TrimStart('.').ToLower());
                         if(ex != null)
                         {
                             if(i == 0)

@@ -23,6 +23,9 @@ namespace myOwnWebServer.Tests
             File.WriteAllText(Path.Combine(Folder, "secret.txt"), "secret");
             File.WriteAllText(Path.Combine(Folder, "www", "u.html"), "<p>café naïve</p>\n");
             File.WriteAllText(Path.Combine(Folder, "www", "a.txt"), "plain text");
+            File.WriteAllText(Path.Combine(Folder, "www", "noext"), "no type");
+            Directory.CreateDirectory(Path.Combine(Folder, "www", "d.v2"));
+            File.WriteAllText(Path.Combine(Folder, "www", "d.v2", "a.b.html"), "<p>dots</p>");
             File.WriteAllBytes(Path.Combine(Folder, "www", "a.jpg"), new byte[] { 0xFF, 0xD8, 0x00, 0x80, 0xFF, 0xD9 });
             File.WriteAllBytes(Path.Combine(Folder, "www", "a.gif"), new byte[] { 0x47, 0x49, 0x46, 0x00, 0x9C, 0x3B });
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
@@ -86,13 +89,22 @@ namespace myOwnWebServer.Tests
         [InlineData("a.txt", "text/plain")]
         [InlineData("a.jpg", "image/jpeg")]
         [InlineData("a.gif", "image/gif")]
+        [InlineData("d.v2/a.b.html", "text/html")]
+        [InlineData("noext", null)]
         public void GetServesTheFileWithItsContentType(string name, string contentType)
         {
             byte[] file = File.ReadAllBytes(Path.Combine(fixture.Folder, "www", name));
             byte[] answer = fixture.Send("GET /" + name + " HTTP/1.1");
             string header = Encoding.ASCII.GetString(answer, 0, answer.Length - file.Length);
             Assert.StartsWith("HTTP/1.1 200 OK\r\n", header);
-            Assert.Contains("\r\nContent-Type: " + contentType + "\r\n", header);
+            if (contentType == null)
+            {
+                Assert.DoesNotContain("Content-Type", header);
+            }
+            else
+            {
+                Assert.Contains("\r\nContent-Type: " + contentType + "\r\n", header);
+            }
             Assert.EndsWith("\r\nContent-Length: " + file.Length + "\r\n\r\n", header);
             Assert.Equal(file, answer.Skip(answer.Length - file.Length).ToArray());
         }
