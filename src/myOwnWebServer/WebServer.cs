@@ -112,7 +112,6 @@ namespace myOwnWebServer
                                 {
                                     contentType = "\r\nContent-Type: text/html";
                                     content = ReadTextFile(filePath);
-                                    size = (int)new FileInfo(filePath).Length;
                                     content = "\r\n\r\n" + content;
                                 }
                                 catch (Exception)
@@ -127,7 +126,6 @@ namespace myOwnWebServer
                                 {
                                     contentType = "\r\nContent-Type: text/plain";
                                     content = ReadTextFile(filePath);
-                                    size = (int)new FileInfo(filePath).Length;
                                     content = "\r\n\r\n" + content;
                                 }
                                 catch (Exception)
