@@ -89,7 +89,7 @@ namespace myOwnWebServer
         public string ParseMsg(string msg)
         {
             string protocol;
-            string wasParsed = "";
+            string status = "";
             string contentType = "";
             string content = "";
             int size = 0;
@@ -99,7 +99,7 @@ namespace myOwnWebServer
             {
                 if (IsInsideWebRoot(filePath) && File.Exists(filePath))
                 {
-                    wasParsed = "200 OK";
+                    status = "200 OK";
                     size = (int)new FileInfo(filePath).Length;
                     for (int i = 0; i < extensions.Count; i++)
                     {
@@ -116,7 +116,7 @@ namespace myOwnWebServer
                                 }
                                 catch (Exception)
                                 {
-                                    wasParsed = "500 Internal Server Error";
+                                    status = "500 Internal Server Error";
                                 }
                                 break;
                             }
@@ -130,7 +130,7 @@ namespace myOwnWebServer
                                 }
                                 catch (Exception)
                                 {
-                                    wasParsed = "500 Internal Server Error";
+                                    status = "500 Internal Server Error";
                                 }
                                 break;
                             }
@@ -145,7 +145,7 @@ namespace myOwnWebServer
                                 }
                                 catch(Exception)
                                 {
-                                    wasParsed = "500 Internal Server Error";
+                                    status = "500 Internal Server Error";
                                 }
                                 break;
                             }
@@ -160,7 +160,7 @@ namespace myOwnWebServer
                                 }
                                 catch (Exception)
                                 {
-                                    wasParsed = "500 Internal Server Error";
+                                    status = "500 Internal Server Error";
                                 }
                                 break;
                             }
@@ -168,17 +168,17 @@ namespace myOwnWebServer
                     }
                 }
                 else
-                   wasParsed = "404 Not Found";
+                   status = "404 Not Found";
             }
             else
-                wasParsed = "400 Bad Request";
-            if (wasParsed[0] == '2')
+                status = "400 Bad Request";
+            if (status[0] == '2')
             {
-                protocol = protocols[2].Trim() + " " + wasParsed + contentType + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\nContent-Length: " + size.ToString() + "\r\n\r\n";
+                protocol = protocols[2].Trim() + " " + status + contentType + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\nContent-Length: " + size.ToString() + "\r\n\r\n";
             }
             else
             {
-                protocol = protocols[2].Trim() + " " + wasParsed + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\n\r\n";
+                protocol = protocols[2].Trim() + " " + status + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\n\r\n";
             }
             return protocol;
         }  
