@@ -93,9 +93,9 @@ namespace myOwnWebServer
             string contentType = "";
             string content = "";
             int size = 0;
-            string[] protocols = msg.Split(' ', '\n');
-            filePath = webRoot + protocols[1];
-            if(protocols[0] == "GET")
+            string[] requestParts = msg.Split(' ', '\n');
+            filePath = webRoot + requestParts[1];
+            if(requestParts[0] == "GET")
             {
                 if (IsInsideWebRoot(filePath) && File.Exists(filePath))
                 {
@@ -103,7 +103,7 @@ namespace myOwnWebServer
                     size = (int)new FileInfo(filePath).Length;
                     for (int i = 0; i < extensions.Count; i++)
                     {
-                        string ex = Array.Find<string>(extensions[i], element => element == Path.GetExtension(protocols[1]).TrimStart('.').ToLower());
+                        string ex = Array.Find<string>(extensions[i], element => element == Path.GetExtension(requestParts[1]).TrimStart('.').ToLower());
                         if(ex != null)
                         {
                             if(i == 0)
@@ -174,11 +174,11 @@ namespace myOwnWebServer
                 status = "400 Bad Request";
             if (status[0] == '2')
             {
-                protocol = protocols[2].Trim() + " " + status + contentType + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\nContent-Length: " + size.ToString() + "\r\n\r\n";
+                protocol = requestParts[2].Trim() + " " + status + contentType + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\nContent-Length: " + size.ToString() + "\r\n\r\n";
             }
             else
             {
-                protocol = protocols[2].Trim() + " " + status + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\n\r\n";
+                protocol = requestParts[2].Trim() + " " + status + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\n\r\n";
             }
             return protocol;
         }  
