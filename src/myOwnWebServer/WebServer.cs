@@ -88,7 +88,7 @@ namespace myOwnWebServer
         }
         public string ParseMsg(string msg)
         {
-            string protocol;
+            string response;
             string status = "";
             string contentType = "";
             string content = "";
@@ -174,13 +174,13 @@ namespace myOwnWebServer
                 status = "400 Bad Request";
             if (status[0] == '2')
             {
-                protocol = requestParts[2].Trim() + " " + status + contentType + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\nContent-Length: " + size.ToString() + "\r\n\r\n";
+                response = requestParts[2].Trim() + " " + status + contentType + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\nContent-Length: " + size.ToString() + "\r\n\r\n";
             }
             else
             {
-                protocol = requestParts[2].Trim() + " " + status + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\n\r\n";
+                response = requestParts[2].Trim() + " " + status + "\r\nServer: myOwnWebServer\r\nDate: " + DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss K") + "\r\n\r\n";
             }
-            return protocol;
+            return response;
         }  
         public string ReadTextFile(string filePath)
         {
