@@ -63,8 +63,8 @@ namespace myOwnWebServer
                 string msg;
                 NetworkStream stream = client.GetStream();
                 byte[] data = new byte[client.ReceiveBufferSize];
-                int get = stream.Read(data, 0, data.Length);
-                msg = Encoding.ASCII.GetString(data, 0, get);
+                int bytesRead = stream.Read(data, 0, data.Length);
+                msg = Encoding.ASCII.GetString(data, 0, bytesRead);
                 Console.WriteLine("Received:" + msg);
                 string response = ParseMsg(msg);
                 data = Encoding.ASCII.GetBytes(response);
