@@ -82,8 +82,7 @@ namespace myOwnWebServer
             }
             catch (Exception e)
             {
-                string str = "500 Internal Server Error";
-                Console.WriteLine(str);
+                Console.WriteLine("500 Internal Server Error");
             }
         }
         public string ParseMsg(string msg)
@@ -140,7 +139,7 @@ namespace myOwnWebServer
                                 {
                                     contentType = "\r\nContent-Type: image/jpeg";
                                     content = System.Text.Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(filePath));
-                                    size = (content).Length;
+                                    size = content.Length;
                                     content = "\r\n\r\n" + content;
                                 }
                                 catch(Exception)
@@ -155,7 +154,7 @@ namespace myOwnWebServer
                                 try
                                 {
                                     content = System.Text.Encoding.ASCII.GetString(ReadBinFile(filePath), 0, ReadBinFile(filePath).Length);
-                                    size = (content).Length;
+                                    size = content.Length;
                                     content = "\r\n\r\n" + content;
                                 }
                                 catch (Exception)
